@@ -160,7 +160,7 @@ namespace DocumentManagement.ServiceAgent
             SlotQuerySlot querySlot = new SlotQuerySlot();
             querySlot.name = "internalId";
             GUIDQuery idQuery = new GUIDQuery();
-            idQuery.comparator = ComparatorCode.eq;
+            idQuery.comparator = ComparatorCode.EQ;
             idQuery.Value = id;
             GUIDFilter guidFilter = new GUIDFilter();
             guidFilter.Value = new List<object>(new object[] { idQuery });
@@ -196,7 +196,7 @@ namespace DocumentManagement.ServiceAgent
             slotQuerySlot.name = "serviceId";
 
             IIQuery q1 = new IIQuery();
-            q1.comparator = ComparatorCode.eq;
+            q1.comparator = ComparatorCode.EQ;
             q1.extension = serviceIdExtension;
             q1.root = serviceIdRoot;
 

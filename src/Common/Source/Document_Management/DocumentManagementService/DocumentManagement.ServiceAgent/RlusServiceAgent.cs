@@ -5,6 +5,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using MinoTia.DocumentManagement;
+using MinoTia.DocumentManagement.Metadata;
 using MinoTia.DocumentManagement.ServiceAgent.Exceptions;
 using MinoTia.DocumentManagement.ServiceAgent.Properties;
 using MinoTia.DocumentManagement.ServiceAgent.Utilities;
