@@ -4,11 +4,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using System.Text;
+using System.Xml.Linq;
 using RLUS.DataTypes.Enums;
 using RLUS.DataTypes.Fault;
 using RLUS.DataTypes.Metadata;
 using RLUS.DataTypes.Query;
 using RLUS.Proxy;
+using CV = MinoTia.HL7.ITS.CV;
 using II = MinoTia.HL7.ITS.II;
 
 namespace RlusServer
@@ -19,6 +22,10 @@ namespace RlusServer
         {
             public RegistryEntry Metadata;
             public byte[] Content;
+            /// <summary>The id of the chain's first version.</summary>
+            public string ChainId;
+            /// <summary>True once a newer version replaces it: it stays in the history only.</summary>
+            public bool Superseded;
         }
 
         private readonly List<Entry> _entries = new List<Entry>();
@@ -45,14 +52,22 @@ namespace RlusServer
             }
         }
 
+        /// <summary>Every version of the chain that the id belongs to, oldest first.</summary>
         public RegistryEntryList GetResourceVersions(string resourceId)
         {
-            throw new NotImplementedException();
+            RegistryEntryList result = new RegistryEntryList();
+            lock (_entries)
+                result.AddRange(Chain(resourceId).Select(e => e.Metadata));
+            return result;
         }
 
         public RegistryEntry GetLatestVersion(string resourceId, string targetResourceDefinition)
         {
-            throw new NotImplementedException();
+            lock (_entries)
+            {
+                Entry latest = Chain(resourceId).LastOrDefault();
+                return latest == null ? null : latest.Metadata;
+            }
         }
 
         public RegistryEntryList LocateResourceByParam(LocateResource query)
@@ -61,7 +76,7 @@ namespace RlusServer
             RegistryEntryList result = new RegistryEntryList();
             lock (_entries)
             {
-                foreach (Entry entry in _entries)
+                foreach (Entry entry in Current())
                 {
                     if (parameters.maxResults > 0 && result.Count == parameters.maxResults)
                         break;
@@ -82,14 +97,54 @@ namespace RlusServer
             }
         }
 
+        /// <summary>
+        /// The contents, as text in one XML array, of the entries of that registry entry definition
+        /// whose slot named querySemantic holds a value whose text is query.
+        /// </summary>
         public string RetrieveResourceByParam(string resourceSemantic, string querySemantic, string query)
         {
-            throw new NotImplementedException();
+            XElement contents = new XElement("contents");
+            lock (_entries)
+            {
+                foreach (Entry entry in Current())
+                {
+                    if (entry.Metadata.registryEntryDefinitionId == resourceSemantic && Values(entry.Metadata, querySemantic).Exists(value => Text(value) == query))
+                        contents.Add(new XElement("content", Encoding.UTF8.GetString(entry.Content ?? new byte[0])));
+                }
+            }
+            return contents.ToString();
         }
 
+        /// <summary>
+        /// A document (an entry with a parentAct slot) gets a new version that takes over its folder links;
+        /// any other entry, such as a folder, has its sent slots replaced in place.
+        /// </summary>
         public string UpdateResource(Resource resource)
         {
-            throw new NotImplementedException();
+            RegistryEntry sent = resource.ResourceMetadata;
+            Slot parentAct = sent.slots.slot["parentAct"];
+            if (parentAct == null)
+                return UpdateRLUSEntry(sent);
+            lock (_entries)
+            {
+                Entry parent = Find(((ActRelationship)parentAct.slotValues.Item[0]).actId);
+                RegistryEntry version = new RegistryEntry();
+                version.internalId = Guid.NewGuid().ToString();
+                version.registryEntryDefinitionId = sent.registryEntryDefinitionId;
+                version.creator = sent.creator;
+                version.domainId = sent.domainId;
+                version.slots = new RegistryEntrySlots();
+                version.slots.slot = new SlotList();
+                version.slots.slot.AddRange(parent.Metadata.slots.slot);
+                Overlay(version, sent.slots.slot);
+                int number = Values(parent.Metadata, "versionNumber").OfType<int>().FirstOrDefault();
+                Overlay(version, new[] { NewSlot("versionNumber", Math.Max(number, 1) + 1) });
+
+                parent.Metadata.slots.slot.RemoveAll(slot => slot.name == "folders");
+                parent.Superseded = true;
+                _entries.Add(new Entry { Metadata = version, Content = resource.ResourceBinary, ChainId = parent.ChainId });
+                return version.internalId;
+            }
         }
 
         #endregion
@@ -105,7 +160,7 @@ namespace RlusServer
 
         public string DeleteRLUSEntry(string resourceId)
         {
-            throw new NotImplementedException();
+            return DeleteResource(resourceId);
         }
 
         /// <summary>Replaces the same-named slots of the entry with that internalId and keeps the others.</summary>
@@ -114,11 +169,7 @@ namespace RlusServer
             lock (_entries)
             {
                 RegistryEntry entry = Find(resourceMetadata.internalId).Metadata;
-                foreach (Slot slot in resourceMetadata.slots.slot)
-                {
-                    entry.slots.slot.RemoveAll(s => s.name == slot.name);
-                    entry.slots.slot.Add(slot);
-                }
+                Overlay(entry, resourceMetadata.slots.slot);
                 return entry.internalId;
             }
         }
@@ -129,8 +180,38 @@ namespace RlusServer
         {
             if (String.IsNullOrEmpty(metadata.internalId))
                 metadata.internalId = Guid.NewGuid().ToString();
-            _entries.Add(new Entry { Metadata = metadata, Content = content });
+            _entries.Add(new Entry { Metadata = metadata, Content = content, ChainId = metadata.internalId });
             return metadata.internalId;
+        }
+
+        private IEnumerable<Entry> Current()
+        {
+            return _entries.Where(e => !e.Superseded);
+        }
+
+        private IEnumerable<Entry> Chain(string id)
+        {
+            Entry entry = Find(id);
+            return entry == null ? Enumerable.Empty<Entry>() : _entries.Where(e => e.ChainId == entry.ChainId);
+        }
+
+        /// <summary>The slots replace the entry's slots of the same name; the others stay.</summary>
+        private static void Overlay(RegistryEntry entry, IEnumerable<Slot> slots)
+        {
+            foreach (Slot slot in slots)
+            {
+                entry.slots.slot.RemoveAll(s => s.name == slot.name);
+                entry.slots.slot.Add(slot);
+            }
+        }
+
+        private static string Text(object value)
+        {
+            if (value is GUID)
+                return ((GUID)value).Value;
+            if (value is CV)
+                return ((CV)value).code;
+            return Convert.ToString(value);
         }
 
         private Entry Find(string id)
@@ -214,7 +295,7 @@ namespace RlusServer
         private bool HasChildren(string folderId)
         {
             GUIDQuery link = new GUIDQuery { Value = folderId };
-            return _entries.Exists(e => Values(e.Metadata, "parentFolderId").Exists(v => Matches(link, v))
+            return Current().Any(e => Values(e.Metadata, "parentFolderId").Exists(v => Matches(link, v))
                 || Values(e.Metadata, "folders").Exists(v => Matches(link, v)));
         }
 

@@ -43,11 +43,15 @@ namespace DocumentManagement.ServiceAgent.Tests
         }
 
         [Fact]
-        public void DeleteOfAReadOnlyFileIsRefused()
+        public void DeleteAndUpdateOfAReadOnlyItemAreRefused()
         {
             File file = new File { Id = "f", Name = "Report.pdf", Attributes = ItemAttributes.ReadOnly | ItemAttributes.System };
             ServiceAgentException ex = Assert.Throws<ServiceAgentException>(() => _agent.Delete(file));
             Assert.Equal("Operation is not permitted. File is read-only.", ex.Message);
+
+            Folder folder = new Folder { Id = "a", Name = "Archive", Attributes = ItemAttributes.ReadOnly };
+            ex = Assert.Throws<ServiceAgentException>(() => _agent.Update(_context, folder));
+            Assert.Equal("Operation is not permitted. Folder is read-only.", ex.Message);
         }
 
         [Fact]
