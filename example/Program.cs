@@ -1,4 +1,5 @@
-// How to call the library: keep a user's folders and documents in RLUS through RlusServiceAgent.
+// How to call the library: browse the report layouts beside this program through LocalSystemServiceAgent,
+// then keep a user's folders and documents in RLUS through RlusServiceAgent.
 // Start the RLUS server (or its stand-in, see README) first, and set RLUS_URL to its address.
 using System;
 using System.Text;
@@ -18,6 +19,13 @@ namespace Example
             context.DomainID = new II("2.16.840.1.113883.3.2", "general-hospital");
             context.EisDomainID = "EIS";
             context.PatientId = new II("2.16.840.1.113883.3.3", "patient-0042");
+
+            // The report layouts under ReportsRepository/CDA beside this program (this project ships a small one).
+            IFileSystemServiceAgent reports = new LocalSystemServiceAgent();
+            IFolder reportsRoot = reports.GetRoot(context, RecordTargetType.User);
+            foreach (IFolder folder in reports.GetFolders(context, reportsRoot))
+                foreach (IFile report in reports.GetFiles(context, folder, "Report"))
+                    Console.WriteLine(reportsRoot.Name + "/" + folder.Name + "/" + report.Name + " (" + report.Size + " bytes)");
 
             IFileSystemServiceAgent rlus = new RlusServiceAgent();
 

@@ -21,7 +21,7 @@ namespace DocumentManagement.ServiceAgent
         #region Private Methods
         private string GetReportsPath()
         {
-            String reportPat = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + relativePath;
+            String reportPat = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + relativePath.Replace('\\', Path.DirectorySeparatorChar);
             if (!Directory.Exists(reportPat))
             {
                 throw new DirectoryNotFoundException(reportPat);
