@@ -57,6 +57,17 @@ namespace DocumentManagement.ServiceAgent.Tests
             IFile found = Agent.GetFileBySetId(setId);
             Assert.Equal(updated.Id, found.Id);
             Assert.Equal("Discharge letter", found.Name);
+
+            // Versions of one set that RLUS lists side by side: the highest version number is the latest.
+            string importedSetId = Guid.NewGuid().ToString();
+            Template older = new Template { Name = "Referral v1", Data = Encoding.UTF8.GetBytes("<template/>") };
+            Template newer = new Template { Name = "Referral v3", Data = Encoding.UTF8.GetBytes("<template/>") };
+            older.Properties["setId"] = newer.Properties["setId"] = importedSetId;
+            older.Properties["versionNumber"] = 1;
+            newer.Properties["versionNumber"] = 3;
+            Agent.Insert(context, older, template.Parent);
+            Agent.Insert(context, newer, template.Parent);
+            Assert.Equal(newer.Id, Agent.GetFileBySetId(importedSetId).Id);
         }
 
         [Fact]

@@ -443,19 +443,22 @@ namespace DocumentManagement.ServiceAgent
 
             RegistryEntryList entries = Proxy.LocateResourceByParam(query);
             Int32 maxVersion = 0;
+            RegistryEntry latest = null;
             foreach (RegistryEntry entry in entries)
             {
-                if (entry.slots.slot["version"] != null)
+                if (entry.slots.slot["versionNumber"] != null)
                 {
-                    if (Int32.Parse(entry.slots.slot["version"].ToString()) > maxVersion)
+                    if (Int32.Parse(SlotFactory.GetObject(entry.slots.slot["versionNumber"]).ToString()) > maxVersion)
                     {
-                        maxVersion = Int32.Parse(entry.slots.slot["version"].ToString());
+                        maxVersion = Int32.Parse(SlotFactory.GetObject(entry.slots.slot["versionNumber"]).ToString());
+                        latest = entry;
                         continue;
                     }
                 }
-                return CreateFile(entry);
+                if (latest == null)
+                    latest = entry;
             }
-            return null;
+            return latest == null ? null : CreateFile(latest);
         }
 
         public List<IFile> GetFiles(DMContext context, IFolder folder, String itemType)
