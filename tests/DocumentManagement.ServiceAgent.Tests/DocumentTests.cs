@@ -6,6 +6,7 @@ using DocumentManagement.ServiceAgent;
 using MinoTia.DocumentManagement;
 using MinoTia.HL7.ITS;
 using MinoTia.Security.ResourceSecurityProperties;
+using RLUS.DataTypes.Metadata;
 using Xunit;
 
 namespace DocumentManagement.ServiceAgent.Tests
@@ -34,7 +35,9 @@ namespace DocumentManagement.ServiceAgent.Tests
             Assert.Contains(folder, root.Items);
             Assert.True(Agent.GetRoots(context, RecordTargetType.Patient, false)[0].HasChildren);
 
-            IFile document = InsertDocument(context, folder, "CBC", "CDA", "<ClinicalDocument/>");
+            File document = new File { Name = "CBC", ItemType = "CDA", Data = Encoding.UTF8.GetBytes("<ClinicalDocument/>") };
+            document.Properties["folders"] = GUID.NewGUID(folder.Id);
+            Agent.Insert(context, document, folder);
             IFile stored = Agent.GetFiles(context, folder, "ACT").Single();
             Assert.Equal(document.Id, stored.Id);
             Assert.Equal("CBC", stored.Name);

@@ -294,7 +294,7 @@ namespace DocumentManagement.ServiceAgent
         internal static Slot GetSlotList(string name, object value)
         {
             List<object> items = new List<object>();
-            foreach(object item in value as System.Collections.IList) items.Add(item);
+            foreach(object item in value as System.Collections.IList ?? new object[] { value }) items.Add(item);
             Guard.IsNullOrEmpty(items,"Value argument not list");
             return SlotFactory.CreateSlot(name, items);
         }
