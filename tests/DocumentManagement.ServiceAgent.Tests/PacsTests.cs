@@ -3,6 +3,8 @@ using System.Linq;
 using System.Text;
 using DocumentManagement.ServiceAgent;
 using MinoTia.DocumentManagement;
+using MinoTia.Security.ResourceSecurityProperties;
+using RLUS.DataTypes.Metadata;
 using Xunit;
 
 namespace DocumentManagement.ServiceAgent.Tests
@@ -54,6 +56,13 @@ namespace DocumentManagement.ServiceAgent.Tests
 
             Agent.RawDelete(context, received);
             Assert.Null(Agent.GetFile(id));
+
+            // A template gets a set id of its own, which RLUS keeps and the user owns.
+            Template template = new Template { Id = Guid.NewGuid().ToString(), Name = "Received template", Data = Encoding.UTF8.GetBytes("<template/>") };
+            Agent.RawInsert(context, template, Agent.GetRoot(context, RecordTargetType.User));
+            string setId = ((GUID)template.Properties["setId"]).Value;
+            Assert.Equal(template.Id, Agent.GetFileBySetId(setId).Id);
+            Assert.Equal(context.UserID.extension, new SecurityProperties().GetOwner("RLUS-Template", "EIS", setId));
         }
     }
 }

@@ -72,6 +72,7 @@ namespace DocumentManagement.ServiceAgent
 			SlotFactory._slotCreators.Add(GetSlotCreatorName("sections", typeof(List<CV>)), slotList);
 			SlotFactory._slotCreators.Add(GetSlotCreatorName("templateUse", typeof(CV)), slot);
 			SlotFactory._slotCreators.Add(GetSlotCreatorName("setId", typeof(string)), slotGUID);
+			SlotFactory._slotCreators.Add(GetSlotCreatorName("setId", typeof(GUID)), slot);
 			SlotFactory._slotCreators.Add(GetSlotCreatorName("modificationTime", typeof(DateTime)), slot);
 			SlotFactory._slotCreators.Add(GetSlotCreatorName("parentFolderId", typeof(string)), slotGUID);
 

@@ -1522,7 +1522,7 @@ namespace DocumentManagement.ServiceAgent
                     else if (item.ItemType == "TEMPLATE")
                     {
                         SecurityProperties sp = new SecurityProperties();
-                        sp.SetOwner("RLUS-Template", context.EisDomainID, (string)item.Properties["setId"], context.UserID.extension);
+                        sp.SetOwner("RLUS-Template", context.EisDomainID, ((GUID)item.Properties["setId"]).Value, context.UserID.extension);
                     }
                 }
             }
