@@ -448,9 +448,9 @@ namespace DocumentManagement.ServiceAgent
             {
                 if (entry.slots.slot["versionNumber"] != null)
                 {
-                    if (Int32.Parse(SlotFactory.GetObject(entry.slots.slot["versionNumber"]).ToString()) > maxVersion)
+                    if (SlotFactory.ExtractSlotINT(entry.slots.slot["versionNumber"]) > maxVersion)
                     {
-                        maxVersion = Int32.Parse(SlotFactory.GetObject(entry.slots.slot["versionNumber"]).ToString());
+                        maxVersion = SlotFactory.ExtractSlotINT(entry.slots.slot["versionNumber"]);
                         latest = entry;
                         continue;
                     }
