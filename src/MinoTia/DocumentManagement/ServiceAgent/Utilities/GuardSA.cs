@@ -2,7 +2,7 @@ using System.ServiceModel;
 
 using MinoTia.Utilities;
 using MinoTia.DocumentManagement.ServiceAgent.Exceptions;
-using rs = MinoTia.DocumentManagement.ServiceAgent.Properties.Resources;
+using Resources = MinoTia.DocumentManagement.ServiceAgent.Properties.Resources;
 
 namespace MinoTia.DocumentManagement.ServiceAgent.Utilities
 {
@@ -13,14 +13,14 @@ namespace MinoTia.DocumentManagement.ServiceAgent.Utilities
             for (IFolder parent = destination.Parent; parent != null; parent = parent.Parent)
             {
                 if (parent.Id == source.Id)
-                    throw new ServiceAgentException(rs.ERROR_IsSubfolder);
+                    throw new ServiceAgentException(Resources.ERROR_IsSubfolder);
             }
         }
 
         public static void IsDestinationSameAsSource(IFolder source, IFolder destination)
         {
             if (source.Id == destination.Id)
-                throw new ServiceAgentException(rs.ERROR_IsSame);
+                throw new ServiceAgentException(Resources.ERROR_IsSame);
         }
 
         public static void IsTrue(bool expression, string message)
@@ -34,7 +34,7 @@ namespace MinoTia.DocumentManagement.ServiceAgent.Utilities
             if ((item.Attributes & Metadata.ItemAttributes.ReadOnly) == Metadata.ItemAttributes.ReadOnly)
             {
                 string message = (item is IFile) ?
-                    rs.ERROR_ReadOnlyFile : rs.ERROR_ReadOnlyFolder;
+                    Resources.ERROR_ReadOnlyFile : Resources.ERROR_ReadOnlyFolder;
 
                 throw new ServiceAgentException(string.Format(message, item.Name));
             }
@@ -47,7 +47,7 @@ namespace MinoTia.DocumentManagement.ServiceAgent.Utilities
                 foreach (IItem item in parent.Items)
                 {
                     if (item.Name.ToLower() == childName.ToLower())
-                        throw new ServiceAgentException(string.Format(rs.ERROR_HasChild, parent.Name));
+                        throw new ServiceAgentException(string.Format(Resources.ERROR_HasChild, parent.Name));
                 }
             }
         }
