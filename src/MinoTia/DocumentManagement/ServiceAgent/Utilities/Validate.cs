@@ -17,12 +17,12 @@ namespace MinoTia.DocumentManagement.ServiceAgent.Utilities
             if (item is IFolder)
                 GuardSA.IsDestinationSubfolderOfSource((IFolder)item, destination);
 
-            IFolder tempFolder = item.Parent;
-            if (tempFolder == null && item is IFile)
+            IFolder parent = item.Parent;
+            if (parent == null && item is IFile)
                 return;
 
-            Guard.IsNullOrEmpty(tempFolder, "Item parent is null");
-            GuardSA.IsDestinationSameAsSource(tempFolder, destination);
+            Guard.IsNullOrEmpty(parent, "Item parent is null");
+            GuardSA.IsDestinationSameAsSource(parent, destination);
         }
 
         internal static void Insert(DMContext context, IItem item, IFolder folder)
@@ -55,12 +55,12 @@ namespace MinoTia.DocumentManagement.ServiceAgent.Utilities
             if (item is IFolder)
                  GuardSA.IsDestinationSubfolderOfSource((IFolder)item, folder);
 
-            IFolder tempFolder = item.Parent;
-            if (tempFolder == null && item is IFile)
+            IFolder parent = item.Parent;
+            if (parent == null && item is IFile)
                 return;
 
-            Guard.IsNullOrEmpty(tempFolder, "Item parent is null");
-            GuardSA.IsDestinationSameAsSource(tempFolder, folder);
+            Guard.IsNullOrEmpty(parent, "Item parent is null");
+            GuardSA.IsDestinationSameAsSource(parent, folder);
         }
 
         internal static void Delete(IItem item)
