@@ -12,45 +12,45 @@ namespace DocumentManagement.ServiceAgent
     {
         private const string relativePath = @"\ReportsRepository\CDA\";
         private const int bufferSize = 32768;        //32kb
-        private const string relFisName = "REL_FILE_NAME";
-        private const string fisName = "FILE_NAME";
-        private const string folName = "FOLDER_NAME";
+        private const string relFileName = "REL_FILE_NAME";
+        private const string fileName = "FILE_NAME";
+        private const string folderName = "FOLDER_NAME";
         private const string fileFilter = "*.rdlc";
         private readonly string rootName = "Reports";
 
         #region Private Methods
         private string GetReportsPath()
         {
-            String reportPat = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + relativePath.Replace('\\', Path.DirectorySeparatorChar);
-            if (!Directory.Exists(reportPat))
+            String reportPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + relativePath.Replace('\\', Path.DirectorySeparatorChar);
+            if (!Directory.Exists(reportPath))
             {
-                throw new DirectoryNotFoundException(reportPat);
+                throw new DirectoryNotFoundException(reportPath);
             }
-            return reportPat;
+            return reportPath;
         }
 
         private string GetRelativePath(string fullName)
         {
-            string t = fullName.Substring(GetReportsPath().Length);
-            t = Path.ChangeExtension(t, "");
-            t = t.Remove(t.Length - 1);
-            return t;
+            string path = fullName.Substring(GetReportsPath().Length);
+            path = Path.ChangeExtension(path, "");
+            path = path.Remove(path.Length - 1);
+            return path;
         }
 
         private List<IItem> GetFirstLevelItems(IFolder root, string fullPath)
         {
-            List<IItem> retrunValue = new List<IItem>();
+            List<IItem> items = new List<IItem>();
             string[] directories = Directory.GetDirectories(fullPath, "*", SearchOption.TopDirectoryOnly);
             foreach (var directory in directories)
             {
                 IFolder iFolder = new Folder();
-                DirectoryInfo directoryInfo = new DirectoryInfo(directory); ;
+                DirectoryInfo directoryInfo = new DirectoryInfo(directory);
                 iFolder.Name = directoryInfo.Name;
                 iFolder.Parent = root;
                 iFolder.CreationTime = directoryInfo.CreationTime;
-                iFolder.Properties.Add(folName, directoryInfo.FullName);
+                iFolder.Properties.Add(folderName, directoryInfo.FullName);
                 iFolder.Id = directoryInfo.FullName;
-                retrunValue.Add(iFolder);
+                items.Add(iFolder);
             }
             #region files
             string[] files = Directory.GetFiles(fullPath, fileFilter, SearchOption.TopDirectoryOnly);
@@ -61,17 +61,17 @@ namespace DocumentManagement.ServiceAgent
                 iFile.Parent = root;
                 iFile.Name = fileInfo.Name;
                 iFile.Data = new byte[1] {0x00};
-                iFile.Properties.Add(fisName, fileInfo.FullName);
+                iFile.Properties.Add(fileName, fileInfo.FullName);
                 iFile.Id = fileInfo.FullName;
                 iFile.ClassCode = "Reports";
                 iFile.ItemType = "Report";
                 iFile.DocumentType = "none";
                 iFile.Size = (int)fileInfo.Length;
-                iFile.Properties.Add(relFisName, GetRelativePath(fileInfo.FullName));
-                retrunValue.Add(iFile);
+                iFile.Properties.Add(relFileName, GetRelativePath(fileInfo.FullName));
+                items.Add(iFile);
             }
             #endregion
-            return retrunValue;
+            return items;
         }
 
         private IFolder BuildIFolderFullPath(string fullPath, string relPath)
@@ -88,7 +88,7 @@ namespace DocumentManagement.ServiceAgent
                 iFolder.Name = directoryInfo.Name;
             }
             iFolder.Id = directoryInfo.FullName;
-            iFolder.Properties.Add(folName, directoryInfo.FullName);
+            iFolder.Properties.Add(folderName, directoryInfo.FullName);
             return iFolder;
         }
         private IFolder BuildIFolder(string relPath)
@@ -146,7 +146,7 @@ namespace DocumentManagement.ServiceAgent
         {
             //folder cannot be null
             //itemType is ignored in this implementation
-            string fullPath = (string)folder.Properties[folName];
+            string fullPath = (string)folder.Properties[folderName];
             List<IItem> iItems = GetFirstLevelItems(folder, fullPath);
             List<IFile> files = new List<IFile>();
             foreach (IItem iItem in iItems)
@@ -183,7 +183,7 @@ namespace DocumentManagement.ServiceAgent
         public List<IFolder> GetFolders(DMContext context, IFolder folder)
         {
             //folder cannot be null!!!
-            string fullPath = (string)folder.Properties[folName];
+            string fullPath = (string)folder.Properties[folderName];
             List<IFolder> folders = new List<IFolder>();
             List<IItem> iItems = GetFirstLevelItems(folder, fullPath);
             foreach (IItem iItem in iItems)
@@ -232,7 +232,7 @@ namespace DocumentManagement.ServiceAgent
             return new List<IFolder>(new IFolder[] { GetRoot(context, recordTargetType) });
         }
 
-        public void Insert(DMContext context, IItem item, IFolder folders)
+        public void Insert(DMContext context, IItem item, IFolder folder)
         {
             throw new Exception("The method or operation is not implemented.");
         }

@@ -27,7 +27,7 @@ namespace MinoTia.DocumentManagement
         IFolder GetPACSRoot(DMContext context);
         IFolder GetRoot(DMContext context, RecordTargetType recordTargetType);
         List<IFolder> GetRoots(DMContext context, RecordTargetType recordTargetType, bool includeReceived);
-        void Insert(DMContext context, IItem item, IFolder folders);
+        void Insert(DMContext context, IItem item, IFolder folder);
         void Move(DMContext context, IItem item, IFolder destination, OverWriteDelegate overWrite);
         void Move(DMContext context, IItem item, IFolder destination);
         void Refresh(DMContext context, IFolder folder);
