@@ -78,10 +78,10 @@ namespace DocumentManagement.ServiceAgent
 
 			#endregion 
 
-			#region Slot Extrator
+			#region Slot Extractor
 
 			SlotExtractorDelegate slotObject        = new SlotExtractorDelegate(GetObject);
-			SlotExtractorDelegate slotList1         = new SlotExtractorDelegate(GetList);
+			SlotExtractorDelegate list              = new SlotExtractorDelegate(GetList);
 			SlotExtractorDelegate cv				= new SlotExtractorDelegate(ExtractStringFromCV);
 			SlotExtractorDelegate guid				= new SlotExtractorDelegate(ExtractStringFromGUID);
 			SlotExtractorDelegate cs				= new SlotExtractorDelegate(ExtractStringFromCS);
@@ -102,7 +102,7 @@ namespace DocumentManagement.ServiceAgent
 			SlotFactory._slotExtractors.Add("statusCode", slotObject);
 			SlotFactory._slotExtractors.Add("uniqueId", slotObject);
 			SlotFactory._slotExtractors.Add("repositoryUniqueId", slotObject);
-			SlotFactory._slotExtractors.Add("folders", slotList1);
+			SlotFactory._slotExtractors.Add("folders", list);
 			SlotFactory._slotExtractors.Add("serviceTime", slotObject);
 			SlotFactory._slotExtractors.Add("serviceId", slotObject);
 			SlotFactory._slotExtractors.Add("confidentialityCode", slotObject);
@@ -114,7 +114,7 @@ namespace DocumentManagement.ServiceAgent
 			SlotFactory._slotExtractors.Add("legalAuthenticatorInstitution", slotObject);
 			SlotFactory._slotExtractors.Add("formatCode", slotObject);
 			SlotFactory._slotExtractors.Add("sourcePatientId", slotObject);
-			SlotFactory._slotExtractors.Add("sections", slotList1);
+			SlotFactory._slotExtractors.Add("sections", list);
 			SlotFactory._slotExtractors.Add("templateUse", slotObject);
 			SlotFactory._slotExtractors.Add("hasChildren", slotObject);
 			SlotFactory._slotExtractors.Add("parentFolderId", guid);
@@ -170,7 +170,7 @@ namespace DocumentManagement.ServiceAgent
             querySlot.filters.Items = new List<Filter>();
             querySlot.filters.Items.Add(guidFilter);
 
-            (query.QueryByParameter.@where.slot as List<SlotQuerySlot>).Add(querySlot);
+            query.QueryByParameter.@where.slot.Add(querySlot);
             return query;
         }
 
@@ -179,16 +179,16 @@ namespace DocumentManagement.ServiceAgent
             // prepare the query
             SlotQuerySlot slotQuerySlot = new SlotQuerySlot();
             slotQuerySlot.name = "creationTime";
-            DateTimeQuery query1 = new DateTimeQuery();
-            query1.comparator = comparator;
-            query1.Value = value;
-            DateTimeFilter filter1 = new DateTimeFilter();
-            filter1.Value = new List<object>(new object[] { query1 });
+            DateTimeQuery dateTimeQuery = new DateTimeQuery();
+            dateTimeQuery.comparator = comparator;
+            dateTimeQuery.Value = value;
+            DateTimeFilter dateTimeFilter = new DateTimeFilter();
+            dateTimeFilter.Value = new List<object>(new object[] { dateTimeQuery });
 
             slotQuerySlot.filters = new SlotQuerySlotFilters();
-            slotQuerySlot.filters.Items = new List<Filter>(new Filter[] { filter1 });
+            slotQuerySlot.filters.Items = new List<Filter>(new Filter[] { dateTimeFilter });
 
-            (query.QueryByParameter.@where.slot as List<SlotQuerySlot>).Add(slotQuerySlot);
+            query.QueryByParameter.@where.slot.Add(slotQuerySlot);
         }
 
         internal static void AddWhereServiceId(LocateResource query, string serviceIdExtension, string serviceIdRoot)
@@ -196,18 +196,18 @@ namespace DocumentManagement.ServiceAgent
             SlotQuerySlot slotQuerySlot = new SlotQuerySlot();
             slotQuerySlot.name = "serviceId";
 
-            IIQuery q1 = new IIQuery();
-            q1.comparator = ComparatorCode.EQ;
-            q1.extension = serviceIdExtension;
-            q1.root = serviceIdRoot;
+            IIQuery iiQuery = new IIQuery();
+            iiQuery.comparator = ComparatorCode.EQ;
+            iiQuery.extension = serviceIdExtension;
+            iiQuery.root = serviceIdRoot;
 
-            IIFilter filter1 = new IIFilter();
-            filter1.Value = new List<object>(new object[] { q1 });
+            IIFilter iiFilter = new IIFilter();
+            iiFilter.Value = new List<object>(new object[] { iiQuery });
 
             slotQuerySlot.filters = new SlotQuerySlotFilters();
-            slotQuerySlot.filters.Items = new List<Filter>(new Filter[] { filter1 });
+            slotQuerySlot.filters.Items = new List<Filter>(new Filter[] { iiFilter });
 
-            (query.QueryByParameter.@where.slot as List<SlotQuerySlot>).Add(slotQuerySlot);
+            query.QueryByParameter.@where.slot.Add(slotQuerySlot);
         }
         
         #endregion
@@ -253,7 +253,7 @@ namespace DocumentManagement.ServiceAgent
             return slot.slotValues.Item[0];			
 		}
         
-		#region Extrator Mechanism
+		#region Extractor Mechanism
 
 		internal static object ExtractStringFromCV(Slot slot)
 		{
