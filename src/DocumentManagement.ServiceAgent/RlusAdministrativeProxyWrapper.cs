@@ -42,7 +42,7 @@ namespace DocumentManagement.ServiceAgent
 
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            _proxy = new RLUSAdministrativeProxy(); ;
+            _proxy = new RLUSAdministrativeProxy();
             _proxy.Open();
 
             sw.Stop();

@@ -117,7 +117,7 @@ namespace DocumentManagement.ServiceAgent
                 if (((IFile)item).Data == null)
                     GetFileData((IFile)item);
                 resource.ResourceBinary = ((IFile)item).Data;
-                ((IItem)item).CreationTime = DateTime.Now;
+                item.CreationTime = DateTime.Now;
             }
 
             if (item is IFolder)
@@ -134,9 +134,7 @@ namespace DocumentManagement.ServiceAgent
                 }
             }
 
-            IItem resultItem;
-            string resultID = Proxy.UpdateResource(resource);
-            resultItem = GetFile(resultID);
+            IItem resultItem = GetFile(Proxy.UpdateResource(resource));
             if (resultItem == null)
                 resultItem = item;
             if (resultItem.Parent == null)
@@ -274,8 +272,7 @@ namespace DocumentManagement.ServiceAgent
                 registryEntry.slots.slot["folders"].slotValues.Item.Add(guid);
             }
 
-            String resultsID = AdministrativeProxy.UpdateRLUSEntry(registryEntry);
-            item.Id = resultsID;
+            item.Id = AdministrativeProxy.UpdateRLUSEntry(registryEntry);
             if (origin != null && origin.Items.Contains(item))
                 origin.Items.Remove(item);
 
@@ -378,9 +375,7 @@ namespace DocumentManagement.ServiceAgent
             Stopwatch sw = new Stopwatch();
             sw.Start();
 
-            RegistryEntry entry = null;
-
-            entry = Proxy.GetLatestVersion(file.Id, RLUS.DataTypes.Enums.ResourceTypeCodes.ACT.ToString());
+            RegistryEntry entry = Proxy.GetLatestVersion(file.Id, RLUS.DataTypes.Enums.ResourceTypeCodes.ACT.ToString());
 
             if (entry == null)
                 return file;
@@ -765,8 +760,7 @@ namespace DocumentManagement.ServiceAgent
         public IFolder GetRootWithCreateTemplateRoot(DMContext context, RecordTargetType recordTargetType)
         {
             // Go get topLevel Templates folder
-            IFolder templateRoot = this.GetRoot(context, recordTargetType);
-            return templateRoot;
+            return GetRoot(context, recordTargetType);
 
         }
 
@@ -906,19 +900,19 @@ namespace DocumentManagement.ServiceAgent
 
             query.QueryByParameter.select.Items = GetFolderSelectSlots();
 
-            SlotQuerySlot slot1 = new SlotQuerySlot();
-            slot1.name = "internalId";
+            SlotQuerySlot slot = new SlotQuerySlot();
+            slot.name = "internalId";
 
-            GUIDQuery guidQuery1 = new GUIDQuery();
-            guidQuery1.Value = "11111111-2222-3333-4444-555555555555";
+            GUIDQuery guidQuery = new GUIDQuery();
+            guidQuery.Value = "11111111-2222-3333-4444-555555555555";
 
-            GUIDFilter guidFilter1 = new GUIDFilter();
-            guidFilter1.Value = new List<object>(new object[] { guidQuery1 });
+            GUIDFilter guidFilter = new GUIDFilter();
+            guidFilter.Value = new List<object>(new object[] { guidQuery });
 
-            slot1.filters = new SlotQuerySlotFilters();
-            slot1.filters.Items = new List<Filter>(new Filter[] { guidFilter1 });
+            slot.filters = new SlotQuerySlotFilters();
+            slot.filters.Items = new List<Filter>(new Filter[] { guidFilter });
 
-            query.QueryByParameter.where.slot.Add(slot1);
+            query.QueryByParameter.where.slot.Add(slot);
 
             RegistryEntryList entries = Proxy.LocateResourceByParam(query);
             if (entries.Count == 0)
@@ -1016,25 +1010,25 @@ namespace DocumentManagement.ServiceAgent
                 Insert(context, destination, folder);
             }
 
-            OverWriteOption temp;
+            OverWriteOption itemResult;
             if (sourceFolder.Items != null)
             {
                 foreach (IItem item in sourceFolder.Items)
                 {
-                    temp = OverWriteOption.Yes;
+                    itemResult = OverWriteOption.Yes;
                     if (item is IFile)
                     {
-                        temp = CopyFile(context, item as IFile, destination, overWriteMethod);
+                        itemResult = CopyFile(context, item as IFile, destination, overWriteMethod);
                     }
                     else if (item is IFolder)
                     {
-                        temp = CopyFolder(context, item as IFolder, destination, overWriteMethod);
+                        itemResult = CopyFolder(context, item as IFolder, destination, overWriteMethod);
                     }
-                    if (temp == OverWriteOption.NoToAll)
+                    if (itemResult == OverWriteOption.NoToAll)
                         return OverWriteOption.NoToAll;
-                    if (temp == OverWriteOption.YesToAll)
+                    if (itemResult == OverWriteOption.YesToAll)
                     {
-                        result = temp;
+                        result = itemResult;
                         overWriteMethod = delegate(IItem source, IItem dest) { return OverWriteOption.YesToAll; }; //Overwrite future
                     }
                 }
@@ -1081,8 +1075,7 @@ namespace DocumentManagement.ServiceAgent
                 entry.slots.slot["folders"].slotValues.Item.Add(guid);
             }
 
-            String resultsID = AdministrativeProxy.UpdateRLUSEntry(entry);
-            file.Id = resultsID;
+            file.Id = AdministrativeProxy.UpdateRLUSEntry(entry);
             if (destinationFile != null)
                 Delete(destinationFile);
             return result;
@@ -1151,7 +1144,7 @@ namespace DocumentManagement.ServiceAgent
             recordTarget.id = GetRecordTarget(context, folder.OwnerType);
             entry.slots.slot.Add(SlotFactory.GetSlot("recordTarget", recordTarget));
 
-            if (item is IFolder && !String.IsNullOrEmpty(folder.Id) && !String.IsNullOrEmpty(folder.Id))
+            if (item is IFolder && !String.IsNullOrEmpty(folder.Id))
             {
                 entry.slots.slot.Add(SlotFactory.GetSlotGUID("parentFolderId", folder.Id));
             }
@@ -1161,11 +1154,11 @@ namespace DocumentManagement.ServiceAgent
                 entry.slots.slot.Add(SlotFactory.GetSlotGUID("folders", folder.Id));
             }
 
-            foreach (KeyValuePair<string, object> entry2 in item.Properties)
+            foreach (KeyValuePair<string, object> property in item.Properties)
             {
-                if (SlotFactory.HasSlotCreator(entry2.Key, entry2.Value))
+                if (SlotFactory.HasSlotCreator(property.Key, property.Value))
                 {
-                    entry.slots.slot.Add(SlotFactory.GetCustomSlot(entry2.Key, entry2.Value));
+                    entry.slots.slot.Add(SlotFactory.GetCustomSlot(property.Key, property.Value));
                 }
             }
 
@@ -1224,7 +1217,7 @@ namespace DocumentManagement.ServiceAgent
         public IFile CreateFile(RegistryEntry entry)
         {
 
-            IFile file = entry.registryEntryDefinitionId == "TEMPLATE" ? (IFile)new Template() : (IFile)new File();
+            IFile file = entry.registryEntryDefinitionId == "TEMPLATE" ? new Template() : new File();
 
             file.Id = entry.internalId;
             file.ItemType = entry.registryEntryDefinitionId;
