@@ -57,7 +57,7 @@ namespace DocumentManagement.ServiceAgent.Tests
         [Fact]
         public void TypeSerializerConvertsEachRegisteredTypeBothWaysAndRefusesOthers()
         {
-            foreach (object value in new object[] { new DateTime(2026, 12, 10), "text", true, 42 })
+            foreach (object value in new object[] { new DateTime(2026, 12, 10), new DateTime(2026, 12, 10, 14, 30, 15), "text", true, 42 })
             {
                 string text = TypeSerializer.ToString(value, value.GetType());
                 Assert.Equal(value, TypeSerializer.ToObject(text, value.GetType()));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml.Serialization;
 
 
@@ -59,17 +60,17 @@ namespace MinoTia.DocumentManagement.ServiceAgent.Utilities
 
         public override string ToString(object item)
         {
-            return ((DateTime)item).ToShortDateString();
+            return ((DateTime)item).ToString("o");
         }
 
         public override T ToObject<T>(string stringValue)
         {
-            return DateTime.Parse(stringValue) as T;
+            return DateTime.Parse(stringValue, null, DateTimeStyles.RoundtripKind) as T;
         }
 
         public override object ToObject(string stringValue)
         {
-            return DateTime.Parse(stringValue);
+            return DateTime.Parse(stringValue, null, DateTimeStyles.RoundtripKind);
         }
     }
 
