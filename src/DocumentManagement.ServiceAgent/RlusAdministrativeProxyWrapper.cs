@@ -34,6 +34,7 @@ namespace DocumentManagement.ServiceAgent
             if (_proxy != null)
             {
                 TraceUtil.WriteLine("Restarting RLUSAdministrativeProxy - old state : [" + _proxy.State + "]");
+                _proxy.Abort();
             }
             else
             {

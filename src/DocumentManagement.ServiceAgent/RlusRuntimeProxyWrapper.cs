@@ -43,6 +43,7 @@ namespace DocumentManagement.ServiceAgent
             if (_proxy != null)
             {
                 TraceUtil.WriteLine("Restarting RLUSRuntimeProxy - old state : [" + _proxy.State + "]");
+                _proxy.Abort();
             }
             else
             {

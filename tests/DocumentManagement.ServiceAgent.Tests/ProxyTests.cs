@@ -5,6 +5,7 @@ using System.Text;
 using System.Xml.Linq;
 using DocumentManagement.ServiceAgent;
 using MinoTia.DocumentManagement;
+using RLUS.Proxy;
 using Xunit;
 
 namespace DocumentManagement.ServiceAgent.Tests
@@ -16,6 +17,8 @@ namespace DocumentManagement.ServiceAgent.Tests
         {
             RlusRuntimeProxyWrapper runtime = new RlusRuntimeProxyWrapper();
             RlusAdministrativeProxyWrapper administrative = new RlusAdministrativeProxyWrapper();
+            RLUSRuntimeProxy failedRuntime = runtime.Proxy;
+            RLUSAdministrativeProxy failedAdministrative = administrative.Proxy;
             RlusStandIn.Stop();
             try
             {
@@ -26,6 +29,8 @@ namespace DocumentManagement.ServiceAgent.Tests
             {
                 RlusStandIn.Start();
             }
+            Assert.Equal(CommunicationState.Closed, failedRuntime.State);
+            Assert.Equal(CommunicationState.Closed, failedAdministrative.State);
 
             DMContext context = NewContext();
             Template template = new Template { Name = "Letter", Data = Encoding.UTF8.GetBytes("<letter/>") };
