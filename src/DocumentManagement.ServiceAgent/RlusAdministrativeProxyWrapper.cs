@@ -85,7 +85,7 @@ namespace DocumentManagement.ServiceAgent
                     throw;
                 }
                 InitializeProxy(ex);
-                return _proxy.CreateRLUSEntry(resourceMetadata);
+                throw;
             }
 
         }

@@ -100,7 +100,7 @@ namespace DocumentManagement.ServiceAgent
                     throw;
                 }
                 InitializeProxy(ex);
-                return _proxy.CreateResource(resource);
+                throw;
             }
         }
 
@@ -298,7 +298,7 @@ namespace DocumentManagement.ServiceAgent
                     throw;
                 }
                 InitializeProxy(ex);
-                return _proxy.UpdateResource(resource);
+                throw;
             }
         }
 
